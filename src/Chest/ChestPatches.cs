@@ -38,7 +38,7 @@ internal static class ChestPatches
         // Chainloader.PluginInfos is keyed by plugin GUID.
         if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(ItemDrawersGuid))
         {
-            harmony.PatchAll(typeof(ItemDrawerCompat));
+            harmony.CreateClassProcessor(typeof(ItemDrawerCompat)).Patch();
             Log.LogInfo($"{UpstreamName} layer: item-drawers compatibility patched.");
         }
     }

@@ -149,7 +149,7 @@ namespace CraftFromDrawersAndChests.Patches
             BuildPullDecision decision = BuildPullRules.Decide(
                 piece != null, piece != null && piece.m_repairPiece, ___m_placementGhost != null,
                 BuildPullRules.IsPlacementValid(PlacementStatus(__instance)));
-            if (decision == BuildPullDecision.PassThrough)
+            if (decision == BuildPullDecision.LetVanillaHandle)
             {
                 return true;
             }

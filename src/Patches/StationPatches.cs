@@ -1055,7 +1055,7 @@ namespace CraftFromDrawersAndChests.Patches
         /// <paramref name="player"/>'s inventory. With <paramref name="fillUpTo"/> the fill variant
         /// of the pull is used, otherwise the regular one.
         /// </summary>
-        private static bool PullFromStorage(
+        internal static bool PullFromStorage(
             Player player,
             Vector3 origin,
             string prefab,
@@ -1088,8 +1088,8 @@ namespace CraftFromDrawersAndChests.Patches
 
             bool anyPulled;
             var succeeded = fillUpTo
-                ? PullEngine.PullToInventoryFill(reqs, 0, 1, inventory, Origin(origin), flags, station: false, out anyPulled)
-                : PullEngine.PullToInventory(reqs, 0, 1, inventory, Origin(origin), flags, station: false, out anyPulled);
+                ? PullEngine.PullToInventoryFill(reqs, 0, 1, inventory, Origin(origin), flags, allowUpgraderResources: false, out anyPulled)
+                : PullEngine.PullToInventory(reqs, 0, 1, inventory, Origin(origin), flags, allowUpgraderResources: false, out anyPulled);
             // A pull can succeed with nothing moved, so the debug line is written only when items
             // actually moved.
             if (succeeded && anyPulled)

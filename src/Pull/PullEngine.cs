@@ -819,6 +819,66 @@ namespace CraftFromDrawersAndChests.Pull
             return !(source is VanillaChestSource chest) || chest.CanTakeSynchronously;
         }
 
+        /// <summary>
+        /// How many of the plan's lines must be fetched from a source that cannot hand over this
+        /// instant, i.e. whose take is routed to another player's chest.
+        /// </summary>
+        public static int CountLinesNeedingFetch(PullPlanResult plan, IReadOnlyList<IStorageSource> sources)
+        {
+            if (plan == null)
+            {
+                return 0;
+            }
+
+            IReadOnlyDictionary<string, IStorageSource> byId = ById(sources);
+            int count = 0;
+            for (int i = 0; i < plan.Lines.Count; i++)
+            {
+                if (NeedsFetch(plan.Lines[i], byId))
+                {
+                    count++;
+                }
+            }
+
+            return count;
+        }
+
+        /// <summary>
+        /// The items of the lines <see cref="CountLinesNeedingFetch"/> counts, each named once, in
+        /// plan order.
+        /// </summary>
+        public static IReadOnlyList<string> NamesNeedingFetch(PullPlanResult plan, IReadOnlyList<IStorageSource> sources)
+        {
+            var names = new List<string>();
+            if (plan == null)
+            {
+                return names;
+            }
+
+            IReadOnlyDictionary<string, IStorageSource> byId = ById(sources);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            for (int i = 0; i < plan.Lines.Count; i++)
+            {
+                PullLine line = plan.Lines[i];
+                if (NeedsFetch(line, byId) && !string.IsNullOrEmpty(line.ItemName) && seen.Add(line.ItemName))
+                {
+                    names.Add(line.ItemName);
+                }
+            }
+
+            return names;
+        }
+
+        // A line whose source is gone is not a fetch: Execute treats it as exhausted.
+        private static bool NeedsFetch(PullLine line, IReadOnlyDictionary<string, IStorageSource> byId)
+        {
+            return line.Amount > 0
+                && byId.TryGetValue(line.SourceId, out IStorageSource source)
+                && source != null
+                && source.IsValid
+                && !CanServeSynchronously(source);
+        }
+
         // Distinct item names among the requests, keeping request order.
         private static string[] DistinctNames(IReadOnlyList<PullRequest> requests)
         {

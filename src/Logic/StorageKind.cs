@@ -1,0 +1,8 @@
+namespace CraftFromDrawersAndChests.Logic;
+
+/// <summary>The two kinds of storage a pull can draw from.</summary>
+public enum StorageKind
+{
+    Chest,
+    Drawer
+}

@@ -1,0 +1,11 @@
+// Stand-in for the backpack mod the plug-in reads by reflection: its plugin, so the loader
+// records it. The backpack API comes with the jobs that use it.
+using BepInEx;
+
+namespace AdventureBackpacks
+{
+    [BepInPlugin("vapok.mods.adventurebackpacks", "AdventureBackpacks", "1.0.0")]
+    public class AdventureBackpacksPlugin : BaseUnityPlugin
+    {
+    }
+}
