@@ -189,7 +189,8 @@ namespace CraftFromDrawersAndChests.Patches
             Fireplace __instance,
             Humanoid user,
             bool hold,
-            ZNetView ___m_nview)
+            ZNetView ___m_nview,
+            ref bool __result)
         {
             // Held interactions repeat every frame, so feeding on them would pull from storage
             // continuously.
@@ -245,7 +246,7 @@ namespace CraftFromDrawersAndChests.Patches
             var origin = __instance.transform.position;
             // Returning false skips vanilla only when at least one unit was fed; with nothing fed,
             // vanilla runs and shows its own "no fuel" response.
-            return FeedStation(
+            var fed = FeedStation(
                 player, inventory, nview, flags,
                 StationFeedRules.FillAmount(fillAll, remaining), AddFuelRpc,
                 wanted =>
@@ -257,7 +258,9 @@ namespace CraftFromDrawersAndChests.Patches
 
                     return prefab;
                 },
-                () => FuelRemaining(__instance, () => zdo != null ? zdo.GetFloat(ZDOVars.s_fuel, 0f) : 0f)) <= 0;
+                () => FuelRemaining(__instance, () => zdo != null ? zdo.GetFloat(ZDOVars.s_fuel, 0f) : 0f));
+            __result = fed > 0;
+            return fed <= 0;
         }
 
         // =================================================================
