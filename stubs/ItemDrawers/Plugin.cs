@@ -1,5 +1,5 @@
 // Stand-in for the item-drawers mod the plug-in reads by reflection: its plugin, so the loader
-// records it. The drawers themselves come with the drawer jobs.
+// records it. The drawers and their API are in DrawerComponent.cs.
 using BepInEx;
 
 namespace kg_ItemDrawers
