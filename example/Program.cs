@@ -63,6 +63,8 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
         {
+            // A frame passes between two typed lines.
+            Time.Advance(0.02f);
             int shown = terminal.m_chatBuffer.Count;
             terminal.m_input.text = line;
             terminal.InputText();
