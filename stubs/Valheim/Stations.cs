@@ -6,6 +6,18 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
+/// <summary>The fuel RPC every station shares: its owner adds one unit, up to the maximum.</summary>
+internal static class StationFuel
+{
+    internal static void AddOne(ZNetView view, float max)
+    {
+        if (view.IsOwner() || !view.HasOwner())
+        {
+            view.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(max, view.GetZDO().GetFloat(ZDOVars.s_fuel) + 1f));
+        }
+    }
+}
+
 public class Fireplace : MonoBehaviour
 {
     public string m_name = "$piece_fire";
@@ -44,13 +56,7 @@ public class Fireplace : MonoBehaviour
         return true;
     }
 
-    private void RPC_AddFuel(long sender)
-    {
-        if (m_nview.IsOwner() || !m_nview.HasOwner())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, GetFuel() + 1f));
-        }
-    }
+    private void RPC_AddFuel(long sender) => StationFuel.AddOne(m_nview, m_maxFuel);
 
     public string GetHoverText() => m_name + " ( $piece_fire_fuel " + Mathf.CeilToInt(GetFuel()) + "/" + (int)m_maxFuel + " )\n[E] $piece_use";
 }
@@ -134,13 +140,7 @@ public class Smelter : MonoBehaviour
         return true;
     }
 
-    private void RPC_AddFuel(long sender)
-    {
-        if (m_nview.IsOwner() || !m_nview.HasOwner())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, GetFuel() + 1f));
-        }
-    }
+    private void RPC_AddFuel(long sender) => StationFuel.AddOne(m_nview, m_maxFuel);
 
     private void RPC_AddOre(long sender, string prefab, bool cheated)
     {
@@ -194,13 +194,7 @@ public class ShieldGenerator : MonoBehaviour
         return true;
     }
 
-    private void RPC_AddFuel(long sender)
-    {
-        if (m_nview.IsOwner() || !m_nview.HasOwner())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, GetFuel() + 1f));
-        }
-    }
+    private void RPC_AddFuel(long sender) => StationFuel.AddOne(m_nview, m_maxFuel);
 
     public string OnHoverAddFuel() => m_name + " (" + (int)GetFuel() + "/" + m_maxFuel + ")\n[E] " + m_add;
 }
@@ -297,13 +291,7 @@ public class CookingStation : MonoBehaviour
         return true;
     }
 
-    private void RPC_AddFuel(long sender)
-    {
-        if (m_nview.IsOwner() || !m_nview.HasOwner())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, GetFuel() + 1f));
-        }
-    }
+    private void RPC_AddFuel(long sender) => StationFuel.AddOne(m_nview, m_maxFuel);
 
     private void RPC_AddItem(long sender, string prefab)
     {

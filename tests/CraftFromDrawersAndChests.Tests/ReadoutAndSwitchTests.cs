@@ -66,18 +66,18 @@ public class ReadoutAndSwitchTests
         Assert.Equal("Wood is nearby but the storage holding it is switched off or locked.", shown.Last());
 
         // Once per opening; closing and opening again re-arms it; off with "Blocked message" off.
-        gui.Hide();
-        gui.Update();
-        gui.Show();
-        gui.Update();
-        gui.UpdateCraftingPanel(false);
+        void Reopen()
+        {
+            gui.Hide();
+            gui.Update();
+            gui.Show();
+            gui.Update();
+            gui.UpdateCraftingPanel(false);
+        }
+        Reopen();
         Assert.Equal(3, shown.Count);
         TestHost.Set(ConfigModel.SectionServer, ConfigModel.BlockedMessage, false);
-        gui.Hide();
-        gui.Update();
-        gui.Show();
-        gui.Update();
-        gui.UpdateCraftingPanel(false);
+        Reopen();
         Assert.Equal(3, shown.Count);
 
         TestHost.Set(ConfigModel.SectionServer, ConfigModel.ResourceString, "{0}/{1");
