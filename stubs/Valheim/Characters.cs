@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: a humanoid with an inventory and equipped ammunition, the
-// player (crafting and building requirements, resource consumption, piece placement, hover,
+// player (crafting and building requirements, resource consumption, piece placement and repair, hover,
 // messages), and the attack's ammunition handling.
 using System.Collections.Generic;
 using System.Linq;
@@ -152,7 +152,7 @@ public class Player : Humanoid
         }
     }
 
-    /// <summary>Places the selected piece at the ghost on a place press, paying its cost.</summary>
+    /// <summary>Places the selected piece at the ghost on a place press, paying its cost; repair mode repairs the hovered piece.</summary>
     public void UpdatePlacement(bool takeInput, float dt)
     {
         if (!InPlaceMode() || !takeInput || !ZInput.GetButtonDown("Attack"))
@@ -160,6 +160,16 @@ public class Player : Humanoid
             return;
         }
         Piece piece = m_buildPieces.GetSelectedPiece();
+        if (piece != null && piece.m_repairPiece)
+        {
+            // Repair mode mends the hovered piece instead of placing one.
+            Piece hovered = m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
+            if (hovered != null)
+            {
+                Message(MessageHud.MessageType.TopLeft, "$msg_repaired " + hovered.m_name);
+            }
+            return;
+        }
         if (piece == null || m_placementGhost == null || m_placementStatus != PlacementStatus.Valid)
         {
             return;
