@@ -15,7 +15,7 @@ public static class Host
     {
         GameObject main = new GameObject("_GameMain");
         foreach (Type manager in new[] { typeof(ZNet), typeof(ObjectDB), typeof(ZNetScene), typeof(ZoneSystem), typeof(DLCMan),
-                     typeof(Hud), typeof(MessageHud), typeof(Game), typeof(InventoryGui), typeof(Terminal) })
+                     typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Terminal) })
         {
             main.AddComponent(manager);
         }

@@ -54,8 +54,6 @@ namespace UnityEngine
             }
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         internal static readonly List<Component> Live = new List<Component>();
 
         /// <summary>Every live component of a type, in the order they were added.</summary>
@@ -97,9 +95,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
-        public bool activeSelf { get; private set; } = true;
-        public void SetActive(bool value) => activeSelf = value;
 
         /// <summary>Adds a component and wakes it, as the engine does.</summary>
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -121,8 +116,6 @@ namespace UnityEngine
         public Component GetComponent(string typeName) =>
             components.FirstOrDefault(c => !c.destroyed && (c.GetType().Name == typeName || c.GetType().FullName == typeName));
 
-        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -135,24 +128,6 @@ namespace UnityEngine
             {
                 T found = t.gameObject.GetComponent<T>();
                 if (found is Object o && o != null)
-                {
-                    return found;
-                }
-            }
-            return default;
-        }
-
-        public T GetComponentInChildren<T>()
-        {
-            T found = GetComponent<T>();
-            if (found is Object o && o != null)
-            {
-                return found;
-            }
-            foreach (Transform child in transform.Children)
-            {
-                found = child.gameObject.GetComponentInChildren<T>();
-                if (found is Object c && c != null)
                 {
                     return found;
                 }
@@ -205,10 +180,8 @@ namespace UnityEngine
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public Component GetComponent(string typeName) => owner.GetComponent(typeName);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
     }
 
     public class Behaviour : Component
@@ -228,8 +201,6 @@ namespace UnityEngine
 
         public Vector3 position { get; set; }
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
         internal IReadOnlyList<Transform> Children => children;
 
         public void SetParent(Transform newParent)
@@ -238,8 +209,6 @@ namespace UnityEngine
             parentTransform = newParent;
             newParent?.children.Add(this);
         }
-
-        public Transform GetChild(int index) => children[index];
 
         /// <summary>A child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string path)
@@ -268,15 +237,12 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
 
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object other) => other is Vector3 v && this == v;
@@ -311,14 +277,11 @@ namespace UnityEngine
     {
         public static float Sin(float f) => (float)Math.Sin(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Clamp(float v, float min, float max) => Math.Clamp(v, min, max);
-        public static int Clamp(int v, int min, int max) => Math.Clamp(v, min, max);
     }
 
     /// <summary>The engine's clock. The host advances it one frame at a time.</summary>
@@ -391,13 +354,6 @@ namespace UnityEngine
         private readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
         public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
         public void SetBool(string name, bool value) => bools[name] = value;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.Error.WriteLine(message);
     }
 }
 

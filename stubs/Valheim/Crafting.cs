@@ -109,8 +109,6 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    public bool IsVisible() => m_animator.GetBool("visible");
-
     public void Show() => m_animator.SetBool("visible", true);
 
     public void Hide() => m_animator.SetBool("visible", false);

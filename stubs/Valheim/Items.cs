@@ -176,16 +176,6 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item))
-        {
-            return false;
-        }
-        Changed();
-        return true;
-    }
-
     public void Changed() => m_onChanged?.Invoke();
 }
 

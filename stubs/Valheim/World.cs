@@ -113,7 +113,6 @@ public static class ZInput
     };
 
     public static bool GetButtonDown(string name) => Bindings.TryGetValue(name, out string key) && Input.GetKeyDown(key);
-    public static bool GetButton(string name) => Bindings.TryGetValue(name, out string key) && Input.GetKey(key);
 }
 
 /// <summary>Replaces each $token with its translation; a token without one is left as it is.</summary>
@@ -153,12 +152,9 @@ public class MessageHud : MonoBehaviour
     }
 }
 
-public class Game : MonoBehaviour
+public static class Game
 {
-    public static Game instance;
     public static int m_worldLevel;
-
-    public void Awake() => instance = this;
 }
 
 /// <summary>The console: a line typed into its input field is run, and what it prints is kept.</summary>

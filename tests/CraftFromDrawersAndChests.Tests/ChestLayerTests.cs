@@ -52,7 +52,7 @@ public class ChestLayerTests
         int warned = TestHost.Log.Count(l => l.Contains("delivered nothing into the destination for 'Wood'"));
         Assert.Equal(0, Source(mine).Take("Wood", 4, station));
         ItemDrop.ItemData gone = mine.GetInventory().GetAllItems()[0];
-        mine.GetInventory().RemoveItem(gone);
+        mine.GetInventory().RemoveItem(gone, gone.m_stack);
         Assert.Equal(0, MultiUserChestBridge.RemoveFromChest(mine, gone, inventory, 4));
         Assert.Equal((0, 8, 50), (Count(mine), inventory.CountItems("$item_wood"), station.CountItems("$item_wood")));
         Assert.Equal(warned + 2, TestHost.Log.Count(l => l.Contains("delivered nothing into the destination for 'Wood'")));
