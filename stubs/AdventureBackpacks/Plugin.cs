@@ -1,5 +1,5 @@
 // Stand-in for the backpack mod the plug-in reads by reflection: its plugin, so the loader
-// records it. The backpack API comes with the jobs that use it.
+// records it. Its API is in API.cs, its crafting scope in Features.cs.
 using BepInEx;
 
 namespace AdventureBackpacks
