@@ -55,9 +55,9 @@ namespace CraftFromDrawersAndChests.Storage
             try
             {
                 // The Item Drawers API path takes a Unity Vector3, while the other path compares
-                // against Vec3 directly.
+                // against Vec3 directly. Its query knows no unlimited range, so 0 or less asks for all.
                 return Contract.Kind == DrawerContractKind.ItemDrawersApi
-                    ? FromItemDrawersApi(new Vector3(origin.X, origin.Y, origin.Z), range)
+                    ? FromItemDrawersApi(new Vector3(origin.X, origin.Y, origin.Z), range > 0f ? range : float.MaxValue)
                     : FromClientSideV2(origin, range);
             }
             catch (Exception e)

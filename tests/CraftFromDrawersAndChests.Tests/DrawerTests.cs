@@ -71,6 +71,14 @@ public class DrawerTests
         Assert.Equal(0, inventory.CountItems("$item_wood"));
         Assert.Equal((500, 500), (far.GetInt("Amount"), off.GetInt("Amount")));
 
+        // "Maximum range" 0 means unlimited: the drawer 40 m away then counts too.
+        Time.Advance(0.02f);
+        Assert.False(player.HaveRequirementItems(recipe, false, 1));
+        TestHost.Set("1 - Server", "Maximum range", 0f);
+        Time.Advance(0.02f);
+        Assert.True(player.HaveRequirementItems(recipe, false, 1));
+        TestHost.Set("1 - Server", "Maximum range", 10f);
+
         // Where the drawer mod's assembly cannot be loaded, the plug-in's drawer API reads as unresolved and lists nothing.
         Assembly plugin = new WithoutDrawerMod().LoadFromAssemblyPath(typeof(Plugin).Assembly.Location);
         Type api = plugin.GetType("CraftFromDrawersAndChests.Storage.DrawerApi");
