@@ -14,12 +14,11 @@ public static class Host
     public static Player CreateWorld()
     {
         GameObject main = new GameObject("_GameMain");
-        foreach (Type manager in new[] { typeof(ZNet), typeof(ObjectDB), typeof(ZNetScene), typeof(ZoneSystem), typeof(DLCMan),
+        foreach (Type manager in new[] { typeof(ObjectDB), typeof(ZNetScene), typeof(ZoneSystem), typeof(DLCMan),
                      typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Terminal) })
         {
             main.AddComponent(manager);
         }
-        ZNet.instance = main.GetComponent<ZNet>();
         GameObject body = new GameObject("Player");
         body.AddComponent<ZNetView>();
         Player.m_localPlayer = body.AddComponent<Player>();

@@ -8,12 +8,10 @@ namespace CraftFromDrawersAndChests.Chest;
 /// </summary>
 public class RequestChestRemove
 {
-    public readonly long id;
     public readonly int dragAmount;
 
-    public RequestChestRemove(long id, int dragAmount)
+    public RequestChestRemove(int dragAmount)
     {
-        this.id = id;
         this.dragAmount = dragAmount;
     }
 }
@@ -61,7 +59,7 @@ public static class ContainerHandler
         long id = ++nextRequestId;
         Pending[id] = new PendingRemove(chest, destination, item.Clone());
         view.InvokeRPC(RemoveRequestRpc, id, item.m_dropPrefab.name, item.m_quality, amount);
-        return new RequestChestRemove(id, amount);
+        return new RequestChestRemove(amount);
     }
 
     // How much of the item the inventory can still take, in matching stacks and empty slots.

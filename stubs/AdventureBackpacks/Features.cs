@@ -1,5 +1,5 @@
-// Stand-in for the backpack mod's crafting scope: while it is open, crafting counts the equipped
-// backpack. Scopes nest; the stand-in keeps their depth.
+// Stand-in for the backpack mod's crafting scope. It only keeps how deeply scopes are nested, so a
+// caller can see whether one is open; nothing here counts the backpack.
 namespace AdventureBackpacks.Features
 {
     public static class CraftingContext

@@ -56,7 +56,7 @@ namespace BepInEx.Bootstrap
                 Log.LogInfo($"Loading [{name}]");
                 try
                 {
-                    info.Instance = (BaseUnityPlugin)host.AddComponent(type);
+                    host.AddComponent(type);
                 }
                 catch (Exception e)
                 {
@@ -65,8 +65,5 @@ namespace BepInEx.Bootstrap
                 }
             }
         }
-
-        /// <summary>Forgets every plugin, so the next world starts with none loaded.</summary>
-        public static void Reset() => PluginInfos.Clear();
     }
 }

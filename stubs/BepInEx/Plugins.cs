@@ -61,7 +61,7 @@ namespace BepInEx
         public string IncompatibilityGUID { get; }
     }
 
-    /// <summary>A plugin the loader knows of; Instance is set once the plugin is created.</summary>
+    /// <summary>A plugin the loader knows of.</summary>
     public class PluginInfo
     {
         public PluginInfo(BepInPlugin metadata)
@@ -70,7 +70,6 @@ namespace BepInEx
         }
 
         public BepInPlugin Metadata { get; }
-        public BaseUnityPlugin Instance { get; internal set; }
     }
 
     /// <summary>A plugin: a component with its own log source and config file, both ready before Awake.</summary>

@@ -116,12 +116,6 @@ namespace UnityEngine
         public Component GetComponent(string typeName) =>
             components.FirstOrDefault(c => !c.destroyed && (c.GetType().Name == typeName || c.GetType().FullName == typeName));
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && o == null);
-        }
-
         public T GetComponentInParent<T>()
         {
             for (Transform t = transform; t != null; t = t.parent)
@@ -178,15 +172,11 @@ namespace UnityEngine
         public override string name { get => owner?.name; set { if (owner != null) owner.name = value; } }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
-        public Component GetComponent(string typeName) => owner.GetComponent(typeName);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -362,7 +352,6 @@ namespace UnityEngine.UI
     /// <summary>An image element; the namespace needs one type for the plug-in's using to resolve.</summary>
     public class Image : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
     }
 }
 

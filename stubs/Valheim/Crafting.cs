@@ -73,14 +73,12 @@ public class InventoryGui : MonoBehaviour
 
     public struct RecipeDataPair
     {
-        public RecipeDataPair(Recipe recipe, ItemDrop.ItemData itemData)
+        public RecipeDataPair(Recipe recipe)
         {
             Recipe = recipe;
-            ItemData = itemData;
         }
 
         public Recipe Recipe { get; }
-        public ItemDrop.ItemData ItemData { get; }
     }
 
     public RecipeDataPair m_selectedRecipe;
@@ -115,7 +113,7 @@ public class InventoryGui : MonoBehaviour
 
     public void SetRecipe(Recipe recipe)
     {
-        m_selectedRecipe = new RecipeDataPair(recipe, null);
+        m_selectedRecipe = new RecipeDataPair(recipe);
         UpdateCraftingPanel(false);
     }
 

@@ -102,9 +102,7 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
@@ -120,8 +118,6 @@ public class ZNet : MonoBehaviour
 
     private static readonly Queue<Action> Pending = new Queue<Action>();
     private static long runningAs = LocalPeer;
-
-    public static ZNet instance;
 
     /// <summary>The peer the code currently runs as.</summary>
     public static long GetUID() => runningAs;

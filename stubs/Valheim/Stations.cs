@@ -66,7 +66,6 @@ public class Smelter : MonoBehaviour
     public class ItemConversion
     {
         public ItemDrop m_from;
-        public ItemDrop m_to;
     }
 
     public string m_name = "$piece_smelter";

@@ -78,11 +78,10 @@ public enum GlobalKeys
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    private readonly HashSet<GlobalKeys> keys = new HashSet<GlobalKeys>();
 
     public void Awake() => instance = this;
-    public bool GetGlobalKey(GlobalKeys key) => keys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => keys.Add(key);
+    /// <summary>The stand-in world sets no global keys.</summary>
+    public bool GetGlobalKey(GlobalKeys key) => false;
 }
 
 public class DLCMan : MonoBehaviour
