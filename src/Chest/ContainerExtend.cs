@@ -26,7 +26,7 @@ namespace CraftFromDrawersAndChests.Chest
                 return;
             }
 
-            Containers.TryAdd(inventory, _ => new ContainerInventoryOwner(container));
+            Containers.TryAdd(inventory, new ContainerInventoryOwner(container));
         }
 
         private void OnDestroy()
