@@ -44,7 +44,7 @@ namespace CraftFromDrawersAndChests.Chest
             {
                 var pos = i;
                 var test = codeMatcher.Pos + pos;
-                if (test <= 0) continue;
+                if (test < 0) continue;
                 if (test >= codeMatcher.Length)
                 {
                     break;
