@@ -15,11 +15,15 @@ namespace CraftFromDrawersAndChests.Patches
         private static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("CraftFromDrawersAndChests");
 
         // A craft whose materials are still arriving from another player's chest; the menu's
-        // recipe and upgrade are kept to check its cost again.
+        // recipe, upgrade and multi-craft amount are kept to check its cost again.
         private static Recipe pendingRecipe;
         private static ItemDrop.ItemData pendingUpgradeItem;
+        private static int pendingMultiplier;
         private static bool craftHeld;
         private static float craftHeldSince;
+        // A placement whose materials are still arriving, and when its fetch was started.
+        private static Piece pendingPiece;
+        private static float pendingPieceSince;
         private static MethodInfo doCraftingMethod;
 
         [HarmonyPatch(typeof(Player), nameof(Player.HaveRequirementItems))]
@@ -160,6 +164,7 @@ namespace CraftFromDrawersAndChests.Patches
             craftHeldSince = Time.time;
             pendingRecipe = recipe;
             pendingUpgradeItem = ___m_craftUpgradeItem;
+            pendingMultiplier = multiplier;
             Log.LogWarning("Holding the craft of '" + recipe.m_item.m_itemData.m_shared.m_name + "' until " + RoutedNames(plan, sources) + " arrive from another player's chest.");
             return false;
         }
@@ -191,7 +196,7 @@ namespace CraftFromDrawersAndChests.Patches
 
             int upgradeQuality = pendingUpgradeItem != null ? pendingUpgradeItem.m_quality + 1 : 1;
             PendingCraftOutcome outcome = CraftPaymentRules.EvaluatePending(
-                HoldsWholeCost(player, pendingRecipe.m_resources, upgradeQuality, 1),
+                HoldsWholeCost(player, pendingRecipe.m_resources, upgradeQuality, pendingMultiplier),
                 Time.time - craftHeldSince);
             // Still waiting: keep the hold and check again on the next tick.
             if (outcome == PendingCraftOutcome.Wait) return;
@@ -234,6 +239,13 @@ namespace CraftFromDrawersAndChests.Patches
             Piece piece = pieces != null ? pieces.GetSelectedPiece() : null;
             // Repair mode and pieces without a cost have nothing to fetch.
             if (piece == null || piece.m_repairPiece || piece.m_resources == null) return true;
+            // A press for the piece whose fetch is still on its way is swallowed, not fetched again.
+            if (piece == pendingPiece)
+            {
+                if (CraftPaymentRules.EvaluatePending(HoldsWholeCost(player, piece.m_resources, 0, 1),
+                        Time.time - pendingPieceSince) == PendingCraftOutcome.Wait) return false;
+                pendingPiece = null;
+            }
 
             // Pieces are built at quality 0, one at a time.
             BuildPlan(player, piece.m_resources, 0, 1, out IReadOnlyList<Storage.IStorageSource> sources, out PullPlanResult plan);
@@ -244,9 +256,12 @@ namespace CraftFromDrawersAndChests.Patches
             // Unsecurable materials swallow the press.
             if (action == CraftPaymentAction.Refuse) return false;
             if (!PullEngine.Execute(plan, sources, player)) return false;
+            pendingPiece = piece;
+            pendingPieceSince = Time.time;
             Log.LogWarning("Holding the placement of '" + piece.name + "' until " + RoutedNames(plan, sources) + " arrive from another player's chest.");
             // Nothing here replays the press; once the materials land, the next press finds them
-            // on hand and goes through.
+            // on hand and goes through. Until then, or until the wait times out, presses are
+            // swallowed above.
             return false;
         }
 
