@@ -954,13 +954,14 @@ namespace CraftFromDrawersAndChests.Patches
 
                 // Capacity is read before the RPC so the read after it can show whether the
                 // station took the unit; -1 from remainingNow means unreadable, and the arrival
-                // check is skipped.
+                // check is skipped. So it is for a station another peer owns: the RPC reaches it
+                // later, so the read after it cannot have fallen yet.
                 var beforeRemaining = remainingNow != null ? remainingNow() : -1;
                 // The RPC runs after the unit has left the inventory, so a station that rejects it
                 // costs at most that one unit; the capacity check after it stops the loop before a
                 // second loss.
                 nview.InvokeRPC(rpcName, StationRpcArgs(rpcName, prefab, cheated));
-                if (beforeRemaining >= 0)
+                if (beforeRemaining >= 0 && nview.IsOwner())
                 {
                     // If the station's remaining capacity did not fall, the unit did not arrive,
                     // so the feed stops instead of removing more items.

@@ -108,6 +108,26 @@ public class StationFeedTests
     }
 
     [Fact]
+    public void StationAnotherPlayerOwnsCountsEachUnitSentToIt()
+    {
+        Player player = TestHost.NewWorld();
+        ItemDrop wood = ItemDrop.CreatePrefab("Wood", "Wood", 50);
+        Inventory chest = Chest((wood, 30));
+        Fireplace fire = Station<Fireplace>();
+        fire.m_fuelItem = wood;
+        fire.GetComponent<ZNetView>().GetZDO().SetOwner(2002);
+
+        // The owner applies each unit later, so the fuel reading has not fallen when it is sent.
+        Assert.True(fire.Interact(player, false, false));
+        ZNet.DeliverPending();
+        Input.SetKey("left shift", true);
+        fire.Interact(player, false, false);
+        ZNet.DeliverPending();
+        Assert.Equal((10f, 20), (fire.GetFuel(), chest.CountItems("Wood")));
+        Assert.Empty(player.GetInventory().GetAllItems());
+    }
+
+    [Fact]
     public void TotemPullsItsSelectedFuelFromStorage()
     {
         Player player = TestHost.NewWorld();
