@@ -26,8 +26,9 @@ namespace CraftFromDrawersAndChests.Toggle {
 	[HarmonyPatch(typeof(Player), "Update")]
 	[HarmonyPostfix]
 	private static void PlayerUpdatePostfix(Player __instance) {
-	    // Update runs for every player, but only the local player's keys and hover matter.
-	    if (__instance != Player.m_localPlayer)
+	    // Update runs for every player, but only the local player's keys and hover matter, and
+	    // not while its input goes elsewhere (chat, console or a text field).
+	    if (__instance != Player.m_localPlayer || !__instance.TakeInput())
 		return;
 	    if (!StorageToggle.IsToggleKeyPressed())
 		return;

@@ -151,6 +151,11 @@ public class ReadoutAndSwitchTests
         Press("x");
         Assert.True(drawer.GetComponent<ZNetView>().GetZDO().GetBool(ConfigModel.ZdoKey));
         Assert.Equal("Empty drawer<color=#FF5555> (pull: off)</color> (press X to toggle)", component.GetHoverText());
+
+        // An x typed into chat, while the player takes no input, leaves the switch as it is.
+        player.m_inputBlocked = true;
+        Press("x");
+        Assert.True(drawer.GetComponent<ZNetView>().GetZDO().GetBool(ConfigModel.ZdoKey));
     }
 }
 
