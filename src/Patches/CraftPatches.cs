@@ -32,7 +32,7 @@ namespace CraftFromDrawersAndChests.Patches
         {
             // Only ever turns a vanilla false into true; a vanilla pass and the discover check are
             // left untouched.
-            if (__result | discover || piece == null || __instance == null || !Enabled()) return;
+            if (__result || discover || piece == null || __instance == null || !Enabled()) return;
             if (!PullKeyPatches.AllowByKey()) return;
 
             // Either-or costs keep their vanilla handling.
@@ -176,7 +176,7 @@ namespace CraftFromDrawersAndChests.Patches
             if (names == null || names.Count == 0) return "the remaining materials";
 
             Localization localization = Localization.instance;
-            var localized = new System.Collections.Generic.List<string>(names.Count);
+            var localized = new List<string>(names.Count);
             // Without a localization instance the raw name tokens are shown.
             for (int i = 0; i < names.Count; i++) localized.Add(localization != null ? localization.Localize(names[i]) : names[i]);
             return string.Join(", ", localized);

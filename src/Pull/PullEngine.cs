@@ -507,7 +507,7 @@ namespace CraftFromDrawersAndChests.Pull
                 return requests;
             }
 
-            List<CraftFromDrawersAndChests.Logic.DrawerTake.InventoryStack> stacks = null;
+            List<DrawerTake.InventoryStack> stacks = null;
             int emptySlots = 0;
             var capped = new PullRequest[requests.Length];
             for (int i = 0; i < requests.Length; i++)
@@ -535,13 +535,13 @@ namespace CraftFromDrawersAndChests.Pull
                     emptySlots = DestinationEmptySlots(destination);
                 }
 
-                var delivery = new CraftFromDrawersAndChests.Logic.DestinationCapacity.Delivery(
+                var delivery = new DestinationCapacity.Delivery(
                     data.m_shared.m_name,
                     data.m_quality,
                     data.m_worldLevel,
                     request.Amount,
                     data.m_shared.m_maxStackSize);
-                int acceptable = CraftFromDrawersAndChests.Logic.DestinationCapacity.AcceptableAmount(
+                int acceptable = DestinationCapacity.AcceptableAmount(
                     stacks,
                     emptySlots,
                     delivery,
@@ -567,7 +567,7 @@ namespace CraftFromDrawersAndChests.Pull
             Player player,
             Piece.Requirement[] requirements,
             PullPlanResult plan,
-            CraftFromDrawersAndChests.Logic.DestinationCapacity.Delivery? reserved)
+            DestinationCapacity.Delivery? reserved)
         {
             return DestinationAllows(
                 player != null ? player.GetInventory() : null,
@@ -581,7 +581,7 @@ namespace CraftFromDrawersAndChests.Pull
             Inventory inventory,
             Piece.Requirement[] requirements,
             PullPlanResult plan,
-            CraftFromDrawersAndChests.Logic.DestinationCapacity.Delivery? reserved)
+            DestinationCapacity.Delivery? reserved)
         {
             if (plan == null)
             {
@@ -594,7 +594,7 @@ namespace CraftFromDrawersAndChests.Pull
             }
 
             // The extra slot in the capacity leaves room for the optional reserved delivery.
-            var deliveries = new List<CraftFromDrawersAndChests.Logic.DestinationCapacity.Delivery>(
+            var deliveries = new List<DestinationCapacity.Delivery>(
                 plan.Lines.Count + 1);
             // A reserved delivery is counted first, so its space is claimed before any pulled line
             // competes for the same stacks or slots.
@@ -619,7 +619,7 @@ namespace CraftFromDrawersAndChests.Pull
                     return false;
                 }
 
-                deliveries.Add(new CraftFromDrawersAndChests.Logic.DestinationCapacity.Delivery(
+                deliveries.Add(new DestinationCapacity.Delivery(
                     data.m_shared.m_name,
                     data.m_quality,
                     data.m_worldLevel,
@@ -627,7 +627,7 @@ namespace CraftFromDrawersAndChests.Pull
                     data.m_shared.m_maxStackSize));
             }
 
-            return CraftFromDrawersAndChests.Logic.DestinationCapacity.CanAccept(
+            return DestinationCapacity.CanAccept(
                 InventoryStacks(inventory),
                 DestinationEmptySlots(inventory),
                 deliveries);
@@ -676,9 +676,9 @@ namespace CraftFromDrawersAndChests.Pull
             return data?.m_shared != null ? data.m_shared.m_name : null;
         }
 
-        private static List<CraftFromDrawersAndChests.Logic.DrawerTake.InventoryStack> InventoryStacks(Inventory inventory)
+        private static List<DrawerTake.InventoryStack> InventoryStacks(Inventory inventory)
         {
-            var result = new List<CraftFromDrawersAndChests.Logic.DrawerTake.InventoryStack>();
+            var result = new List<DrawerTake.InventoryStack>();
             if (inventory == null || inventory.m_inventory == null)
             {
                 return result;
@@ -694,7 +694,7 @@ namespace CraftFromDrawersAndChests.Pull
                     continue;
                 }
 
-                result.Add(new CraftFromDrawersAndChests.Logic.DrawerTake.InventoryStack(
+                result.Add(new DrawerTake.InventoryStack(
                     item.m_shared.m_name,
                     item.m_quality,
                     item.m_worldLevel,

@@ -13,13 +13,12 @@ namespace CraftFromDrawersAndChests.Storage {
 	public readonly ZNetView View;
 	public readonly string   Prefab;
 
-	public readonly System
-	.Int32                   Amount, Quality;
+	public readonly int      Amount, Quality;
 
 	public DrawerHandle(ZNetView view,
 			    string   prefab,
-			    System.Int32    amount,
-			    System.Int32    quality) {
+			    int      amount,
+			    int      quality) {
 	    View = view;
 	    Prefab = prefab;
 	    Amount = amount;

@@ -51,7 +51,7 @@ namespace CraftFromDrawersAndChests.Toggle
 
 	    // An unknown key name throws; treat it as not pressed.
 	    try {
-		for (System.Int32 i = 0; i < (parts.Length - 1); i++) {
+		for (int i = 0; i < (parts.Length - 1); i++) {
 		    if (!UnityEngine.Input.GetKey(parts[i]))
 			return false;
 		}
@@ -65,7 +65,7 @@ namespace CraftFromDrawersAndChests.Toggle
 	}
 
 	/// <summary>The ZDO key. Part of the save format - never rename it.</summary>
-	public static readonly System.Int32 ZdoHash =
+	public static readonly int ZdoHash =
 	    StringExtensionMethods.GetStableHashCode("CFDAC_NoPull");
     }
 }

@@ -16,10 +16,7 @@ namespace CraftFromDrawersAndChests.Toggle {
 	private static void ContainerGetHoverTextPostfix(Container __instance,
 						       ref string __result) {
 	    // ViewOf may return null; AppendState then leaves the hover text unchanged.
-	    AppendState(
-		CraftFromDrawersAndChests.Storage.VanillaChestSource
-		    .ViewOf(__instance),
-		ref __result);
+	    AppendState(Storage.VanillaChestSource.ViewOf(__instance), ref __result);
 	}
 
 	/// <summary>Toggle key handler on the local player.</summary>
@@ -53,8 +50,7 @@ namespace CraftFromDrawersAndChests.Toggle {
 	    // the hierarchy.
 	    var container = hover.GetComponentInParent<Container>();
 	    if (container != null) {
-		return CraftFromDrawersAndChests.Storage.VanillaChestSource
-	.ViewOf(container);
+		return Storage.VanillaChestSource.ViewOf(container);
 	    }
 
 	    // A ZNetView found here counts only if DrawerApi recognises it as a drawer.
