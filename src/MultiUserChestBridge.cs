@@ -56,7 +56,7 @@ namespace CraftFromDrawersAndChests {
       int result = Logic.ChestTake.Result(routed, gained);
 
       if (routed) {
-        Log.LogWarning("Chest is managed by another player; routed a request for " + req.dragAmount + "x '" + PrefabName(item) + "'. The owner applies it asynchronously, so the moved count cannot be reported here yet; returning " + (-1) + " (deferred).");
+        Log.LogWarning("Chest is managed by another player; routed a request for " + req.dragAmount + "x '" + PrefabName(item) + "'. The owner applies it asynchronously, so the moved count cannot be reported here yet; returning " + Logic.ChestTake.Deferred + " (deferred).");
       } else if (Logic.ChestTake.DeliveredNothing(routed, gained)) {
         // Nothing arrived: the chest may be empty or the destination full.
         Log.LogWarning("MultiUserChest delivered nothing into the destination for '" + PrefabName(item) + "' (the chest may be empty or the destination full).");

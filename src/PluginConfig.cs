@@ -89,7 +89,7 @@ namespace CraftFromDrawersAndChests {
           Bind(config,
                "1 - Server",
                "Maximum range",
-               10f,
+               ConfigModel.DefaultMaxRange,
                "The maximum distance at which storage is used. Measured from "
                    + "the player, or from the station for the fuel, ore and "
                    + "cooking features. 0 or less means unlimited, matching "

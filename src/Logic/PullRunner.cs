@@ -37,7 +37,7 @@ public static class PullRunner
                 // take receives only the amount still owed, so a partial transfer is retried for
                 // the rest. For example, a line of 10 can be met by 6 and then 4.
                 var result = take(line, remaining);
-                if (result == -1)
+                if (result == ChestTake.Deferred)
                 {
                     /* The source is in another player's use: the rest of the line counts as satisfied. */
                     if (warn != null)

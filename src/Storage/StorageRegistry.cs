@@ -141,7 +141,7 @@ namespace CraftFromDrawersAndChests.Storage
             // chest in this call is hooked and observed, and the next pass is measured from this
             // call.
             bool diagnosticsDue = diagnostics
-                && StorageRefreshRules.IsDue(now, lastPassAt, 2f);
+                && StorageRefreshRules.IsDue(now, lastPassAt, StorageRefreshRules.PassIntervalSeconds);
             if (diagnosticsDue)
             {
                 lastPassAt = now;
@@ -281,7 +281,7 @@ namespace CraftFromDrawersAndChests.Storage
             // Keyed by ZDOID, so the 10-second interval follows the networked object rather than
             // the Container instance. A chest not yet seen is compared against time 0.
             bool seen = lastObservedAt.TryGetValue(zdo.m_uid, out lastLogged);
-            if (!StorageRefreshRules.IsDue(now, seen ? lastLogged : 0f, 10f))
+            if (!StorageRefreshRules.IsDue(now, seen ? lastLogged : 0f, StorageRefreshRules.ChestIntervalSeconds))
             {
                 return;
             }
@@ -379,7 +379,7 @@ namespace CraftFromDrawersAndChests.Storage
             foreach (KeyValuePair<ZDOID, float> entry in lastObservedAt)
             {
                 // Entries logged at least one interval (10 seconds) ago are removed.
-                if (now - entry.Value >= 10f)
+                if (now - entry.Value >= StorageRefreshRules.ChestIntervalSeconds)
                 {
                     stale.Add(entry.Key);
                 }

@@ -123,9 +123,9 @@ namespace CraftFromDrawersAndChests.Storage
                 // Passing the remainder caps each call. For example, with amount 50 and 30 already
                 // moved, at most 20 are requested.
                 int movedNow = MultiUserChestBridge.RemoveFromChest(_container, stack, destination, amount - moved);
-                if (movedNow == -1)
+                if (movedNow == ChestTake.Deferred)
                 {
-                    return -1;
+                    return ChestTake.Deferred;
                 }
 
                 if (movedNow <= 0)

@@ -41,7 +41,7 @@ public class ChestLayerTests
 
         // The destination recorded for the request fills up before the owner answers: 2 of 4 fit, 2 go back.
         Inventory station = new Inventory("station", 1, 1);
-        Assert.Equal(-1, Source(theirs).Take("Wood", 4, station));
+        Assert.Equal(ChestTake.Deferred, Source(theirs).Take("Wood", 4, station));
         Assert.Contains(TestHost.Log, l => l.Contains("routed a request for 4x 'Wood'"));
         station.AddItem(wood, 48);
         Assert.Equal((10, 48), (Count(theirs), station.CountItems("$item_wood")));
@@ -85,7 +85,7 @@ public class ChestLayerTests
     }
 
     [Theory]
-    [InlineData(false, 3, true, 0, -1, false)]
+    [InlineData(false, 3, true, 0, ChestTake.Deferred, false)]
     [InlineData(false, 0, false, 0, 0, true)]
     [InlineData(true, 3, false, 5, 5, false)]
     [InlineData(true, 0, false, -2, 0, true)]
