@@ -40,12 +40,11 @@ namespace CraftFromDrawersAndChests.Chest
         /// </summary>
         internal static CodeMatcher Print(this CodeMatcher codeMatcher, int before, int after)
         {
-            for (var i = -before; i <= after; ++i)
+            for (var offset = -before; offset <= after; ++offset)
             {
-                var pos = i;
-                var test = codeMatcher.Pos + pos;
-                if (test < 0) continue;
-                if (test >= codeMatcher.Length)
+                var index = codeMatcher.Pos + offset;
+                if (index < 0) continue;
+                if (index >= codeMatcher.Length)
                 {
                     break;
                 }
@@ -54,8 +53,8 @@ namespace CraftFromDrawersAndChests.Chest
                 // stops the transpiler.
                 try
                 {
-                    var instruction = codeMatcher.InstructionAt(pos);
-                    Log.LogCodeInstruction($"[{pos}] " + instruction);
+                    var instruction = codeMatcher.InstructionAt(offset);
+                    Log.LogCodeInstruction($"[{offset}] " + instruction);
                 }
                 catch (System.Exception exception)
                 {

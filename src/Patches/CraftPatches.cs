@@ -194,9 +194,9 @@ namespace CraftFromDrawersAndChests.Patches
                 return;
             }
 
-            int upgradeQuality = pendingUpgradeItem != null ? pendingUpgradeItem.m_quality + 1 : 1;
+            int targetQuality = pendingUpgradeItem != null ? pendingUpgradeItem.m_quality + 1 : 1;
             PendingCraftOutcome outcome = CraftPaymentRules.EvaluatePending(
-                HoldsWholeCost(player, pendingRecipe.m_resources, upgradeQuality, pendingMultiplier),
+                HoldsWholeCost(player, pendingRecipe.m_resources, targetQuality, pendingMultiplier),
                 Time.time - craftHeldSince);
             // Still waiting: keep the hold and check again on the next tick.
             if (outcome == PendingCraftOutcome.Wait) return;
@@ -292,19 +292,19 @@ namespace CraftFromDrawersAndChests.Patches
         }
 
         // The crafted output the inventory has to make room for, or null when there is none.
-        private static DestinationCapacity.Delivery? CraftedOutput(Recipe piece, int qualityLevel, int amount)
+        private static DestinationCapacity.Delivery? CraftedOutput(Recipe recipe, int qualityLevel, int amount)
         {
-            if (piece == null || piece.m_item == null) return null;
-            ItemDrop.ItemData data = piece.m_item.m_itemData;
+            if (recipe == null || recipe.m_item == null) return null;
+            ItemDrop.ItemData data = recipe.m_item.m_itemData;
             // No output is reserved for an item without data or with a non-positive stack size.
             if (data == null || data.m_shared == null || data.m_shared.m_maxStackSize <= 0) return null;
 
-            int printPerCraft = piece.GetAmount(qualityLevel, out _, out _, amount);
+            int baseAmount = recipe.GetAmount(qualityLevel, out _, out _, amount);
             bool upgraded = DestinationCapacity.IsUpgrade(qualityLevel);
 
             // The craft bonus amount is added to the output room reserved.
             int extra = (InventoryGui.instance != null) ? InventoryGui.instance.m_craftBonusAmount : 0;
-            int total = DestinationCapacity.ReservedOutputAmount(printPerCraft, extra, amount, upgraded);
+            int total = DestinationCapacity.ReservedOutputAmount(baseAmount, extra, amount, upgraded);
             // Nothing to make room for, so no reservation.
             if (total <= 0) return null;
 

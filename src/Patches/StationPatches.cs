@@ -295,12 +295,12 @@ namespace CraftFromDrawersAndChests.Patches
             }
 
             // Resolves GetQueueSize(), check for a null result before using it as an int.
-            if (!TryInvokeInt(SmelterGetQueueSize, __instance, out var oreQueueMax))
+            if (!TryInvokeInt(SmelterGetQueueSize, __instance, out var queueSize))
             {
                 return true;
             }
 
-            var remaining = StationFeedRules.RemainingCapacity(__instance.m_maxOre, oreQueueMax);
+            var remaining = StationFeedRules.RemainingCapacity(__instance.m_maxOre, queueSize);
             if (remaining <= 0)
             {
                 return true;
@@ -890,19 +890,19 @@ namespace CraftFromDrawersAndChests.Patches
                     break;
                 }
 
-                var sentOne = FeedStationFromInventory(
+                var fedNow = FeedStationFromInventory(
                     inventory, nview, prefab, remaining - fed, rpcName, remainingNow);
                 // A pull that succeeded but fed nothing would otherwise repeat forever with the
                 // same request.
-                if (sentOne <= 0)
+                if (fedNow <= 0)
                 {
                     break;
                 }
 
-                fed += sentOne;
+                fed += fedNow;
                 if (recordFed != null)
                 {
-                    recordFed(prefab, sentOne);
+                    recordFed(prefab, fedNow);
                 }
             }
 

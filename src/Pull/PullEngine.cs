@@ -206,7 +206,7 @@ namespace CraftFromDrawersAndChests.Pull
                 return Array.Empty<PullRequest>();
             }
 
-            var merged = new List<PullRequest>(requirements.Length);
+            var requests = new List<PullRequest>(requirements.Length);
             for (int i = 0; i < requirements.Length; i++)
             {
                 Piece.Requirement requirement = requirements[i];
@@ -239,7 +239,7 @@ namespace CraftFromDrawersAndChests.Pull
                     // The prefab name doubles as the item name that storages are counted and taken
                     // by. FindRequirement later matches plan lines back to requirements through
                     // it.
-                    merged.Add(new PullRequest(
+                    requests.Add(new PullRequest(
                         prefab,
                         prefab,
                         ask,
@@ -247,7 +247,7 @@ namespace CraftFromDrawersAndChests.Pull
                 }
             }
 
-            return merged.ToArray();
+            return requests.ToArray();
         }
 
         // ----- planning -----

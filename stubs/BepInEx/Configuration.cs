@@ -186,9 +186,9 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var lines = entries.Values.Select(e => (e.Definition, e.Description.Description, Text: e.GetSerializedValue()))
-                .Concat(unbound.Select(u => (u.Key, "", Text: u.Value)));
+                .Concat(unbound.Select(u => (Definition: u.Key, Description: "", Text: u.Value)));
             var sb = new StringBuilder();
-            foreach (var section in lines.GroupBy(l => l.Item1.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
+            foreach (var section in lines.GroupBy(l => l.Definition.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 sb.Append('[').Append(section.Key).Append("]\n\n");
                 foreach ((ConfigDefinition definition, string description, string text) in section)

@@ -55,14 +55,14 @@ namespace Plateautem
                 return false;
             }
             Inventory inventory = user.GetInventory();
-            string name = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-            int units = Mathf.Min(inventory.CountItems(name), (int)(room / value));
+            string itemName = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int units = Mathf.Min(inventory.CountItems(itemName), (int)(room / value));
             units = hold ? units : Mathf.Min(units, 1);
             if (units <= 0)
             {
                 return false;
             }
-            inventory.RemoveItem(name, units);
+            inventory.RemoveItem(itemName, units);
             if (stone)
             {
                 currentStoneStored += units;
