@@ -107,8 +107,8 @@ namespace CraftFromDrawersAndChests.Patches
             ref ItemDrop.ItemData __result)
         {
             // A null result is the only case handled. When the postfix runs again for the
-            // backpack's own GetAmmoItem call, the check at 119 stops it, because that instance is
-            // not the player's inventory.
+            // backpack's own GetAmmoItem call, the player-inventory check below stops it, because
+            // that instance is not the player's inventory.
             if (__result != null || __instance == null || string.IsNullOrEmpty(ammoName))
             {
                 return;

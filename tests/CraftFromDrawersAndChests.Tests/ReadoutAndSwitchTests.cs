@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CraftFromDrawersAndChests.Tests;
 
-/// <summary>Job 5 (the crafting panel's readout) and job 7 (the per-storage switch), through the loaded plug-in.</summary>
+/// <summary>The crafting panel's readout and the per-storage switch, through the loaded plug-in.</summary>
 public class ReadoutAndSwitchTests
 {
     private static ItemDrop WoodIn(Player player, int held, params Container[] chests)

@@ -15,7 +15,7 @@ public class StartTests
         foreach (var setting in typeof(Logic.ConfigModel).GetFields()
                      .Where(f => f.IsLiteral && f.FieldType == typeof(string) && !f.Name.StartsWith("Section") && !f.Name.StartsWith("Default") && f.Name != "ZdoKey"))
         {
-            Assert.Contains((string)setting.GetValue(null) + " = ", file);
+            Assert.Contains(setting.GetValue(null) + " = ", file);
         }
         string report = Assert.Single(TestHost.Log, l => l.Contains("Harmony patched"));
         foreach (string method in new[] { "InventoryGui.DoCrafting", "Player.ConsumeResources", "Player.HaveRequirementItems", "Container.Awake",

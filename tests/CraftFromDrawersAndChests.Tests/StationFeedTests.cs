@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CraftFromDrawersAndChests.Tests;
 
-/// <summary>Stations and the fuel totem fed from a chest in range (jobs 6 and 12), and their rules.</summary>
+/// <summary>Stations and the fuel totem fed from a chest in range, and their rules.</summary>
 public class StationFeedTests
 {
     private static T Station<T>() where T : Component

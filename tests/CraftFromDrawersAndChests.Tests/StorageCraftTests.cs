@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CraftFromDrawersAndChests.Tests;
 
-/// <summary>Jobs 2-4: crafting, building and the pull key draw from storage in range.</summary>
+/// <summary>Crafting, building and the pull key draw from storage in range.</summary>
 public class StorageCraftTests
 {
     private const string Server = "1 - Server";
